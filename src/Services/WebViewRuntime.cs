@@ -164,7 +164,10 @@ public sealed class WebViewRuntime
         const string script = """
         (async()=>{const r=await fetch('/api/desktop/currency-rates',{credentials:'include'});if(!r.ok)throw new Error('Kur listesi alınamadı: '+r.status);return JSON.stringify(await r.json());})()
         """;
-        string encoded = await view.CoreWebView2.ExecuteScriptAsync(script);
+        string evaluated = await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate",
+            JsonSerializer.Serialize(new { expression = script, awaitPromise = true, returnByValue = true }));
+        using JsonDocument response = JsonDocument.Parse(evaluated);
+        string encoded = response.RootElement.GetProperty("result").TryGetProperty("value", out JsonElement value) ? value.GetRawText() : "null";
         string? text = NormalizeScriptJson(encoded);
         return string.IsNullOrWhiteSpace(text) ? [] : ParseCurrencyRates(text);
     }
@@ -486,7 +489,7 @@ public sealed class WebViewRuntime
     private static void ShowContextMenu(WebView2 view, CoreWebView2ContextMenuRequestedEventArgs args)
     {
         CoreWebView2ContextMenuTargetKind kind = args.ContextMenuTarget.Kind;
-        if (kind == CoreWebView2ContextMenuTargetKind.PageInteraction)
+        if (kind == CoreWebView2ContextMenuTargetKind.Page)
             return;
 
         args.Handled = true;

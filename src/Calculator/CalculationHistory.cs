@@ -1,0 +1,3 @@
+namespace BrisaRa.Desktop.Calculator;
+
+public sealed record CalculationHistory(DateTimeOffset Time, string Expression, decimal Result, string Detail);

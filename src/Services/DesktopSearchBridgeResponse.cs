@@ -1,0 +1,3 @@
+namespace BrisaRa.Desktop.Services;
+
+public sealed record DesktopSearchBridgeResponse(bool Ok, string? Data, string? Error);

@@ -1,0 +1,3 @@
+namespace BrisaRa.Desktop.Services;
+
+public sealed record DesktopSearchToken(string Token, DateTimeOffset ExpiresUtc);
