@@ -382,6 +382,8 @@ public partial class CalculatorPanel : UserControl
                 _ => value
             };
             Show(result);
+            ClearPendingOperation();
+            _replaceEntry = true;
         }
         catch (Exception exception)
         {

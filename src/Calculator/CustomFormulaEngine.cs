@@ -21,7 +21,8 @@ public static partial class CustomFormulaEngine
             var match = AssignmentPattern().Match(line);
             if (!match.Success) throw new FormatException($"Geçersiz satır: {line}");
             var label = match.Groups["label"].Value.Trim();
-            var idMatch = IdentifierPattern().Match(Unwrap(label));
+            var braced = BracedIdentifierPattern().Match(label);
+            var idMatch = braced.Success ? braced.Groups[1] : IdentifierPattern().Match(Unwrap(label));
             if (!idMatch.Success) throw new FormatException($"Geçersiz değişken: {label}");
             var id = idMatch.Value;
             var expression = match.Groups["expression"].Value.Trim();

@@ -55,6 +55,7 @@ public sealed class WebViewRuntime
     """;
 
     public event Action<string>? WebMessage;
+    public event Action<WebView2, WebView2>? ViewReplaced;
     public Func<Uri, Task>? OpenInternal { get; set; }
     public Func<Key, ModifierKeys, bool>? AcceleratorKeyPressed { get; set; }
 
@@ -115,8 +116,11 @@ public sealed class WebViewRuntime
         core.ProcessFailed += async (_, e) =>
         {
             AppLog.Info($"WebView process failed: {e.ProcessFailedKind}");
-            if (e.ProcessFailedKind is CoreWebView2ProcessFailedKind.BrowserProcessExited or
-                CoreWebView2ProcessFailedKind.RenderProcessExited)
+            if (e.ProcessFailedKind is CoreWebView2ProcessFailedKind.BrowserProcessExited)
+            {
+                await RecreateAsync(view);
+            }
+            else if (e.ProcessFailedKind is CoreWebView2ProcessFailedKind.RenderProcessExited)
             {
                 await Application.Current.Dispatcher.InvokeAsync(() => view.Reload());
             }
@@ -129,6 +133,22 @@ public sealed class WebViewRuntime
         };
         core.ContextMenuRequested += (_, e) => ShowContextMenu(view, e);
         core.DOMContentLoaded += async (_, _) => await InjectBridgeAsync(view);
+    }
+
+    // A control whose browser process has exited cannot be initialized again: a new one takes its place.
+    private async Task RecreateAsync(WebView2 view)
+    {
+        var replacement = new WebView2 { Visibility = view.Visibility };
+        Grid.SetColumn(replacement, Grid.GetColumn(view));
+        if (view.Parent is Panel panel)
+            panel.Children[panel.Children.IndexOf(view)] = replacement;
+        else if (view.Parent is ContentControl host)
+            host.Content = replacement;
+        Uri source = view.Source;
+        view.Dispose();
+        ViewReplaced?.Invoke(view, replacement);
+        _environment = null;
+        await InitializeAsync(replacement, source);
     }
 
     private static Task InjectBridgeAsync(WebView2 view)

@@ -29,6 +29,7 @@ public class FormulaTests
         });
         Assert.Equal(11.2m, result);
         Assert.Equal(["adet", "en (mm)", "boy (mm)"], labels);
+        Assert.Equal(10m, CustomFormulaEngine.Execute("Satış tutarı {tutar} = input\nreturn {tutar} * 2", _ => 5m));
     }
 
     [Theory]
