@@ -221,8 +221,7 @@ public partial class CalculatorPanel : UserControl
             return;
         }
 
-        string[] tokens = e.Text.Select(c => c.ToString()).ToArray();
-        foreach (var token in tokens)
+        foreach (var token in e.Text.Select(c => c.ToString()))
         {
             if (IsOperator(token))
                 SetOperator(token);
@@ -472,7 +471,6 @@ public partial class CalculatorPanel : UserControl
     {
         ComboBox currency = null!;
         TextBox rate = null!;
-        Window dialog = null!;
         void SyncRateFromSelection()
         {
             if (currency.SelectedItem is CurrencyRateOption selected)
@@ -482,7 +480,7 @@ public partial class CalculatorPanel : UserControl
             rate.SelectAll();
         }
 
-        dialog = new Window
+        var dialog = new Window
         {
             Title = "Döviz çevirici",
             Width = 380,

@@ -357,9 +357,8 @@ public sealed class WebViewRuntime
                 ? $"Masaüstü arama oturumu alınamadı: {(int)response.StatusCode}" : error);
         }
 
-        DesktopSearchToken token = ParseDesktopSearchToken(text);
-        _desktopSearchToken = token;
-        return token;
+        _desktopSearchToken = ParseDesktopSearchToken(text);
+        return _desktopSearchToken;
     }
 
     private static async Task<string> BuildCookieHeaderAsync(WebView2 view, Uri baseUri)
@@ -422,8 +421,7 @@ public sealed class WebViewRuntime
             throw new InvalidOperationException("Arama servisi beklenmeyen bir yanıt döndürdü.");
 
         var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-        string rawJson = root.GetRawText();
-        return JsonSerializer.Deserialize<List<DesktopSearchResult>>(rawJson, options) ?? [];
+        return JsonSerializer.Deserialize<List<DesktopSearchResult>>(root.GetRawText(), options) ?? [];
     }
 
     internal static IReadOnlyList<CurrencyRateOption> ParseCurrencyRates(string json)
@@ -508,8 +506,7 @@ public sealed class WebViewRuntime
 
     private static void ShowContextMenu(WebView2 view, CoreWebView2ContextMenuRequestedEventArgs args)
     {
-        CoreWebView2ContextMenuTargetKind kind = args.ContextMenuTarget.Kind;
-        if (kind == CoreWebView2ContextMenuTargetKind.Page)
+        if (args.ContextMenuTarget.Kind == CoreWebView2ContextMenuTargetKind.Page)
             return;
 
         args.Handled = true;
