@@ -49,7 +49,7 @@ public sealed class CalculatorEngine
         try
         {
             if (!File.Exists(Services.DesktopOptions.CalculationHistoryFile)) return;
-            foreach (var item in System.Linq.Enumerable.Take(System.Text.Json.JsonSerializer.Deserialize<List<CalculationHistory>>(File.ReadAllText(Services.DesktopOptions.CalculationHistoryFile)) ?? [], _historyLimit))
+            foreach (var item in (System.Text.Json.JsonSerializer.Deserialize<List<CalculationHistory>>(File.ReadAllText(Services.DesktopOptions.CalculationHistoryFile)) ?? []).Take(_historyLimit))
                 History.Add(item);
         }
         catch (Exception ex) { Services.AppLog.Error(ex, "Hesap makinesi geçmişi yükleme"); }
