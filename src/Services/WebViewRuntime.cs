@@ -113,12 +113,13 @@ public sealed class WebViewRuntime
                 await OpenInternal(uri);
             }
         };
+        CoreWebView2Environment environment = core.Environment;
         core.ProcessFailed += async (_, e) =>
         {
             AppLog.Info($"WebView process failed: {e.ProcessFailedKind}");
             if (e.ProcessFailedKind is CoreWebView2ProcessFailedKind.BrowserProcessExited)
             {
-                await RecreateAsync(view);
+                await RecreateAsync(view, environment);
             }
             else if (e.ProcessFailedKind is CoreWebView2ProcessFailedKind.RenderProcessExited)
             {
@@ -136,7 +137,8 @@ public sealed class WebViewRuntime
     }
 
     // A control whose browser process has exited cannot be initialized again: a new one takes its place.
-    private async Task RecreateAsync(WebView2 view)
+    // Every control of the dead environment gets here; only the first drops it, the others reuse its successor.
+    private async Task RecreateAsync(WebView2 view, CoreWebView2Environment environment)
     {
         var replacement = new WebView2 { Visibility = view.Visibility };
         Grid.SetColumn(replacement, Grid.GetColumn(view));
@@ -147,7 +149,8 @@ public sealed class WebViewRuntime
         Uri source = view.Source;
         view.Dispose();
         ViewReplaced?.Invoke(view, replacement);
-        _environment = null;
+        if (_environment == environment)
+            _environment = null;
         await InitializeAsync(replacement, source);
     }
 
